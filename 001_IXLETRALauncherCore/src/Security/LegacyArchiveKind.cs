@@ -1,0 +1,12 @@
+namespace IXLETRA.Launcher.Core.Security;
+
+/// <summary>
+/// Kinds of archive handled by legacy security code.
+/// </summary>
+public enum LegacyArchiveKind
+{
+    Valheim,
+    Modpack,
+    ModpackOverlay,
+    Config
+}
