@@ -5,8 +5,8 @@ namespace IXLETRA.Launcher.Core.Security;
 /// </summary>
 public enum LegacyArchiveKind
 {
-    Valheim,
+    Game,
     Modpack,
     ModpackOverlay,
-    Config
+    ModpackConfig
 }
