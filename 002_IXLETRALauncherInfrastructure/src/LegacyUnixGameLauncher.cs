@@ -101,22 +101,7 @@ public sealed class LegacyUnixGameLauncher(string gameDirectory, string launchSc
     /// </summary>
     public static string? FindSteamLinuxRuntimeEntryPoint(IEnumerable<string>? steamRoots = null)
     {
-        if (steamRoots is null)
-        {
-            var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            if (string.IsNullOrWhiteSpace(dataHome))
-            {
-                dataHome = Path.Combine(home, ".local", "share");
-            }
-
-            steamRoots =
-            [
-                Path.Combine(dataHome, "Steam"),
-                Path.Combine(home, ".steam", "steam"),
-                Path.Combine(home, ".steam", "root")
-            ];
-        }
+        steamRoots ??= DefaultSteamRoots();
 
         // Symlinked default roots often point to the same install; resolving full paths and
         // deduplicating avoids scanning one twice.
@@ -139,6 +124,26 @@ public sealed class LegacyUnixGameLauncher(string gameDirectory, string launchSc
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// The usual Linux Steam roots, also searched by SteamLocator.
+    /// </summary>
+    internal static string[] DefaultSteamRoots()
+    {
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        if (string.IsNullOrWhiteSpace(dataHome))
+        {
+            dataHome = Path.Combine(home, ".local", "share");
+        }
+
+        return
+        [
+            Path.Combine(dataHome, "Steam"),
+            Path.Combine(home, ".steam", "steam"),
+            Path.Combine(home, ".steam", "root")
+        ];
     }
 
     private static async Task EnsureSteamIsRunningAsync(CancellationToken cancellationToken)
