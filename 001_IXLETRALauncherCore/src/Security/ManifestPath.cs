@@ -9,7 +9,7 @@ public static class ManifestPath
     public static string Normalize(string path)
     {
         var normalized = path.Replace('\\', '/');
-        if (normalized.Length == 0 || normalized[0] == '/' || Path.IsPathRooted(normalized) || normalized.Contains(':'))
+        if (normalized.Length == 0 || Path.IsPathRooted(normalized) || normalized.Contains(':'))
         {
             throw new ManifestValidationException($"Le chemin '{path}' doit être relatif.");
         }
@@ -26,8 +26,7 @@ public static class ManifestPath
         var fullRoot = Path.GetFullPath(root);
         var fullPath = Path.GetFullPath(Path.Combine(fullRoot, Normalize(relativePath)));
         var relative = Path.GetRelativePath(fullRoot, fullPath);
-        if (relative == "." || relative == ".." || Path.IsPathRooted(relative) ||
-            relative.StartsWith($"..{Path.DirectorySeparatorChar}", StringComparison.Ordinal))
+        if (relative == ".." || relative.StartsWith($"..{Path.DirectorySeparatorChar}", StringComparison.Ordinal))
         {
             throw new ManifestValidationException($"Le chemin '{relativePath}' sort du dossier de destination.");
         }
