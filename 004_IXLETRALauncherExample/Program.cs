@@ -33,7 +33,7 @@ LauncherUpdateRuntime.SignalReady();
 
 var platform = OperatingSystem.IsWindows() ? LegacyPlatformProfile.Windows : LegacyPlatformProfile.Linux;
 string? gameDirectory = null;
-if (!OperatingSystem.IsWindows())
+if (!platform.InstallsGameArchive)
 {
     var installations = await new SteamLocator(platform: platform).FindInstallationsAsync(CancellationToken.None);
     if (installations.Count == 0)
@@ -58,9 +58,9 @@ var target = await installer.GetRemoteStateAsync(CancellationToken.None);
 await installer.InstallOrUpdateAsync(target, progress, CancellationToken.None);
 await installer.ApplyLaunchConfigAsync(progress, CancellationToken.None);
 
-IGameLauncher launcher = OperatingSystem.IsWindows()
+IGameLauncher launcher = platform.LaunchScript is null
     ? new LegacyGameLauncher(installer.GameDirectory)
-    : new LegacyUnixGameLauncher(installer.GameDirectory, platform.LaunchScript!);
+    : new LegacyUnixGameLauncher(installer.GameDirectory, platform.LaunchScript);
 await launcher.LaunchAsync(new GameLaunchRequest(server.ConnectAddress), CancellationToken.None);
 Console.WriteLine($"Valheim est lancé et rejoint {server.ConnectAddress}.");
 return 0;
