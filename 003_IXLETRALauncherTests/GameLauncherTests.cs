@@ -30,15 +30,8 @@ public class GameLauncherTests
     public void LegacyUnixGameLauncher_PassesTheGameToTheSteamLinuxRuntimeInOrder()
     {
         var game = TestFiles.NewDirectory();
-        TestFiles.Write(game, new Dictionary<string, string>
-        {
-            ["valheim.x86_64"] = "game",
-            ["BepInEx/core/BepInEx.Preloader.dll"] = "preloader",
-            ["BepInEx/plugins/Ixletra.dll"] = "plugin",
-            ["doorstop_libs/libdoorstop_x64.so"] = "doorstop",
-            ["start_game_bepinex.sh"] = "enabled=1\nexport DOORSTOP_ENABLE=$enabled\ntarget_assembly=BepInEx/core/BepInEx.Preloader.dll\nexport DOORSTOP_TARGET_ASSEMBLY=${target_assembly}\nexport LD_PRELOAD=doorstop_libs/libdoorstop_x64.so\nexec \"$@\"\n",
-            ["runtime/_v2-entry-point"] = "runtime"
-        });
+        TestFiles.Write(game, TestFiles.LinuxModpack());
+        TestFiles.Write(game, new Dictionary<string, string> { ["valheim.x86_64"] = "game", ["runtime/_v2-entry-point"] = "runtime" });
         var script = Path.Combine(game, "start_game_bepinex.sh");
 
         var info = LegacyUnixGameLauncher.CreateStartInfo(

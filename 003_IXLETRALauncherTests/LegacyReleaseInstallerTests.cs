@@ -78,13 +78,7 @@ public class LegacyReleaseInstallerTests : IDisposable
     {
         var game = Path.Combine(_root, "steamapps", "common", "Valheim");
         TestFiles.Write(game, new Dictionary<string, string> { ["valheim.x86_64"] = "game" });
-        Serve("modpack.zip", TestFiles.Zip(new Dictionary<string, string>
-        {
-            ["BepInEx/core/BepInEx.Preloader.dll"] = "preloader",
-            ["BepInEx/plugins/Ixletra.dll"] = "plugin",
-            ["doorstop_libs/libdoorstop_x64.so"] = "doorstop",
-            ["start_game_bepinex.sh"] = "#!/bin/sh\nexport DOORSTOP_ENABLED=1\nexport DOORSTOP_TARGET_ASSEMBLY=\"$PWD/BepInEx/core/BepInEx.Preloader.dll\"\nexport LD_PRELOAD=\"$PWD/doorstop_libs/libdoorstop_x64.so\"\nexec ./valheim.x86_64 \"$@\"\n"
-        }));
+        Serve("modpack.zip", TestFiles.Zip(TestFiles.LinuxModpack()));
         using var installer = NewInstaller(game, LegacyPlatformProfile.Linux);
         var target = await installer.GetRemoteStateAsync(CancellationToken.None);
 

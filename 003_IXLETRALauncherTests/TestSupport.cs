@@ -127,6 +127,14 @@ internal static class TestFiles
         ["doorstop_config.ini"] = "[General]\nenabled = true\ntarget_assembly = BepInEx\\core\\BepInEx.Preloader.dll\n"
     };
 
+    public static Dictionary<string, string> LinuxModpack() => new()
+    {
+        ["BepInEx/core/BepInEx.Preloader.dll"] = "preloader",
+        ["BepInEx/plugins/Ixletra.dll"] = "plugin",
+        ["doorstop_libs/libdoorstop_x64.so"] = "doorstop",
+        ["start_game_bepinex.sh"] = "#!/bin/sh\nexport DOORSTOP_ENABLED=1\nexport DOORSTOP_TARGET_ASSEMBLY=\"$PWD/BepInEx/core/BepInEx.Preloader.dll\"\nexport LD_PRELOAD=\"$PWD/doorstop_libs/libdoorstop_x64.so\"\nexec ./valheim.x86_64 \"$@\"\n"
+    };
+
     public static string BootstrapJson(Uri manifestUrl, Uri signatureUrl) => $$"""
         {
           "apiVersion": 1,
