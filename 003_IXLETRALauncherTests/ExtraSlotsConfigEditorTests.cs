@@ -45,6 +45,18 @@ public class ExtraSlotsConfigEditorTests
     }
 
     [Fact]
+    public void Update_AfterAnEmptyValue_KeepsTheNextLine()
+    {
+        var path = Path.Combine(TestFiles.NewDirectory(), "shudnal.ExtraSlots.cfg");
+        File.WriteAllText(path, Config.Replace("Quickslot 1 Text = Z", "Quickslot 1 Text = "));
+
+        Assert.Equal(new ExtraSlotsShortcut("Z", ""), ExtraSlotsConfigEditor.Read(path)["Quickslot 1"]);
+        ExtraSlotsConfigEditor.Update(path, "Quickslot 1", "Y", "Y");
+
+        Assert.Equal(Config.Replace("Quickslot 1 = Z\nQuickslot 1 Text = Z", "Quickslot 1 = Y\nQuickslot 1 Text = Y"), File.ReadAllText(path));
+    }
+
+    [Fact]
     public void Update_RefusesOtherSettingsAndControlCharacters()
     {
         var path = Path.Combine(TestFiles.NewDirectory(), "shudnal.ExtraSlots.cfg");

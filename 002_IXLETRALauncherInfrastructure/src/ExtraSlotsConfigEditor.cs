@@ -153,9 +153,10 @@ public static partial class ExtraSlotsConfigEditor
     private static Regex SettingRegex(string setting)
     {
         // The setting is escaped so spaces and other characters in names like "Quickslot 1" match
-        // literally; Multiline anchors "^" and "$" to each line.
-        var prefixPattern = @"^(?<prefix>\s*" + Regex.Escape(setting) + @"\s*=\s*)";
-        const string SourcePattern = @"(?<value>.*)$";
+        // literally; Multiline anchors "^" to each line. Neither the blanks after "=" nor the value
+        // cross the line's end, so an empty value never takes the next line or a CR.
+        var prefixPattern = @"^(?<prefix>\s*" + Regex.Escape(setting) + @"\s*=[ \t]*)";
+        const string SourcePattern = @"(?<value>[^\r\n]*)";
         return new(prefixPattern + SourcePattern, RegexOptions.Multiline | RegexOptions.CultureInvariant);
     }
 
