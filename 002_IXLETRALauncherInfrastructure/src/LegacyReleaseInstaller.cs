@@ -432,8 +432,8 @@ public sealed class LegacyReleaseInstaller : IDisposable
                     ?? throw new InvalidDataException("Une cible du modpack est invalide."))
                 .OrderBy(name => name.Equals("BepInEx", StringComparison.OrdinalIgnoreCase) ? 1 : 0)
                 .ToArray();
-            // Only entries that were actually moved into place are listed here, so rollback
-            // removes new content and never touches something that was never replaced.
+            // Only entries that were actually moved or overlaid into place are listed here, so
+            // rollback removes new content and never touches something that was never replaced.
             var installed = new List<string>();
             try
             {
@@ -450,6 +450,7 @@ public sealed class LegacyReleaseInstaller : IDisposable
                         OperatingSystem.IsWindows())
                     {
                         await OverlayDirectoryWithRollbackAsync(staged, live, backup, cancellationToken);
+                        installed.Add(name);
                     }
                     else if (Directory.Exists(live))
                     {
@@ -499,9 +500,9 @@ public sealed class LegacyReleaseInstaller : IDisposable
                         File.Delete(live);
                     }
                 }
-                // Rollback moves every backup entry back. This includes the partial BepInEx
-                // backup, which OverlayDirectoryWithRollbackAsync has already restored and deleted
-                // on its own failure.
+                // Rollback moves every backup entry back. The BepInEx backup is there only when
+                // its overlay succeeded, and the overlaid folder was deleted above; a failed
+                // overlay has already restored and deleted its own backup.
                 foreach (var backup in Directory.EnumerateFileSystemEntries(backupRoot))
                 {
                     var name = Path.GetFileName(backup)
@@ -1232,10 +1233,14 @@ public sealed class LegacyReleaseInstaller : IDisposable
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken);
             var statusCode = (int)response.StatusCode;
-            // Anything outside 3xx is final: non-success codes throw, and success is returned to
-            // the caller, who must dispose it.
+            // Anything outside 3xx is final: non-success codes throw once the response is disposed,
+            // and success is returned to the caller, who must dispose it.
             if (statusCode is < 300 or >= 400)
             {
+                if (!response.IsSuccessStatusCode)
+                {
+                    response.Dispose();
+                }
                 response.EnsureSuccessStatusCode();
                 return response;
             }
