@@ -151,19 +151,21 @@ public static class LauncherUpdateRuntime
             FileShare.None);
         Process? updatedProcess = null;
         var replaced = false;
+        var previousExited = false;
         try
         {
             WriteState(transactionPath, transactionId, "accepted", destination, backupPath);
             File.WriteAllText(acceptedPath, DateTimeOffset.UtcNow.ToString("O"));
             WriteLog(logPath, $"Transaction {transactionId:N} acceptée. Destination={destination}");
             WaitForExit(previousProcessId, TimeSpan.FromSeconds(60));
+            previousExited = true;
             // The new launcher is promoted from a verified copy because the running source EXE is
             // still in use by this process.
             File.Copy(source, stagedPath, overwrite: true);
             EnsureSameHash(source, stagedPath);
             ReplaceWithRetries(stagedPath, destination, backupPath, logPath);
             // From this point on a failure must restore the backup; before it the old launcher is
-            // still in place and is simply restarted.
+            // still in place and is simply restarted, once its process has exited.
             replaced = true;
             WriteState(transactionPath, transactionId, "pending-health", destination, backupPath);
             updatedProcess = StartUpdatedLauncher(destination, transactionId, root);
@@ -202,7 +204,7 @@ public static class LauncherUpdateRuntime
             {
                 TryRollback(destination, backupPath, failedPath, logPath);
             }
-            else
+            else if (previousExited)
             {
                 TryStartExistingLauncher(destination, logPath);
             }

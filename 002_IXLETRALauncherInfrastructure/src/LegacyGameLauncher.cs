@@ -10,7 +10,8 @@ public sealed class LegacyGameLauncher(string gameDirectory) : IGameLauncher
     {
         cancellationToken.ThrowIfCancellationRequested();
         var info = CreateStartInfo(gameDirectory, request);
-        if (Process.Start(info) is null)
+        using var process = Process.Start(info);
+        if (process is null)
         {
             throw new InvalidOperationException("Valheim n’a pas pu démarrer.");
         }

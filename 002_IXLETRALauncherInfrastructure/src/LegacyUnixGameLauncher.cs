@@ -18,7 +18,7 @@ public sealed class LegacyUnixGameLauncher(string gameDirectory, string launchSc
         // just starting it.
         await EnsureSteamIsRunningAsync(cancellationToken);
         var runtimeEntryPoint = FindSteamLinuxRuntimeEntryPoint();
-        var process = Process.Start(CreateStartInfo(
+        using var process = Process.Start(CreateStartInfo(
             gameDirectory,
             launchScript,
             request,
