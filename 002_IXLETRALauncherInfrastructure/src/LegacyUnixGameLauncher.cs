@@ -158,7 +158,7 @@ public sealed class LegacyUnixGameLauncher(string gameDirectory, string launchSc
             Process.Start(new ProcessStartInfo("steam", "-silent")
             {
                 UseShellExecute = false
-            });
+            })?.Dispose();
         }
         catch (System.ComponentModel.Win32Exception exception)
         {
