@@ -8,7 +8,7 @@ public class LauncherUpdateTests
     /// <summary>
     /// The example program's build output, beside this project's own.
     /// </summary>
-    private static readonly string ExampleOutput = AppContext.BaseDirectory.Replace("003_IXLETRALauncherTests", "004_IXLETRALauncherExample");
+    private static readonly string ExampleOutput = AppContext.BaseDirectory.Replace("IXLETRA.Launcher.Tests", "IXLETRA.Launcher.Example");
     private static readonly string ExecutableName = "IXLETRA.Launcher.Example" + (OperatingSystem.IsWindows() ? ".exe" : "");
 
     private static void CopyExample(string destination)
