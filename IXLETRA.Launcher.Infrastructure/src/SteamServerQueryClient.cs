@@ -17,7 +17,7 @@ public sealed record SteamServerInfo(
 public sealed class SteamServerQueryClient
 {
     /// <summary>
-    /// A4S_INFO request: four 0xFF bytes mark a single-packet message, then type 0x54 and the
+    /// A2S_INFO request: four 0xFF bytes mark a single-packet message, then type 0x54 and the
     /// null-terminated query string.
     /// </summary>
     private static readonly byte[] InfoRequest =
