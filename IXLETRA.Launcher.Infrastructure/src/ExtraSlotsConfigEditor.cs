@@ -60,7 +60,7 @@ public static partial class ExtraSlotsConfigEditor
         }
 
         // The file is read as bytes so a leading UTF-8 byte order mark can be detected and written
-        // back unchanged at line 68.
+        // back unchanged.
         var rawBytes = File.ReadAllBytes(path);
         var hasBom = rawBytes.AsSpan().StartsWith(Encoding.UTF8.Preamble);
         var text = Encoding.UTF8.GetString(rawBytes.AsSpan(hasBom ? Encoding.UTF8.Preamble.Length : 0));
@@ -68,7 +68,7 @@ public static partial class ExtraSlotsConfigEditor
         var updated = ReplaceValue(hotkeys, setting, shortcut);
         updated = ReplaceOrAppendValue(updated, setting + " Text", displayText);
         // The section is located by its exact text, so the first occurrence is replaced; the regex
-        // match at line 57 is also the first occurrence, so both point to the same span.
+        // match in GetHotkeysSection is also the first occurrence, so both point to the same span.
         var start = text.IndexOf(hotkeys, StringComparison.Ordinal);
         var replacement = string.Concat(
             text.AsSpan(0, start),
@@ -156,8 +156,8 @@ public static partial class ExtraSlotsConfigEditor
         // literally; Multiline anchors "^" to each line. Neither the blanks after "=" nor the value
         // cross the line's end, so an empty value never takes the next line or a CR.
         var prefixPattern = @"^(?<prefix>\s*" + Regex.Escape(setting) + @"\s*=[ \t]*)";
-        const string SourcePattern = @"(?<value>[^\r\n]*)";
-        return new(prefixPattern + SourcePattern, RegexOptions.Multiline | RegexOptions.CultureInvariant);
+        const string ValuePattern = @"(?<value>[^\r\n]*)";
+        return new(prefixPattern + ValuePattern, RegexOptions.Multiline | RegexOptions.CultureInvariant);
     }
 
     [GeneratedRegex(@"(?ms)^\[Hotkeys\]\s*$.*?(?=^\[[^\]]+\]\s*$|\z)", RegexOptions.CultureInvariant)]
