@@ -452,11 +452,7 @@ public sealed class LegacyReleaseInstaller : IDisposable
                         await OverlayDirectoryWithRollbackAsync(staged, live, backup, cancellationToken);
                         installed.Add(name);
                     }
-                    else if (Directory.Exists(live))
-                    {
-                        await MoveWithRetriesAsync(live, backup, cancellationToken);
-                    }
-                    else if (File.Exists(live))
+                    else if (Directory.Exists(live) || File.Exists(live))
                     {
                         await MoveWithRetriesAsync(live, backup, cancellationToken);
                     }
@@ -473,14 +469,7 @@ public sealed class LegacyReleaseInstaller : IDisposable
 
                     var staged = Path.Combine(stagedRoot, name);
                     var live = Path.Combine(GameDirectory, name);
-                    if (Directory.Exists(staged))
-                    {
-                        await MoveWithRetriesAsync(staged, live, cancellationToken);
-                    }
-                    else
-                    {
-                        await MoveWithRetriesAsync(staged, live, cancellationToken);
-                    }
+                    await MoveWithRetriesAsync(staged, live, cancellationToken);
                     installed.Add(name);
                 }
                 EnsureModpackInstalledAt(GameDirectory);
@@ -1120,10 +1109,8 @@ public sealed class LegacyReleaseInstaller : IDisposable
         }
         catch
         {
-            foreach (var entry in previous)
+            foreach (var (path, data) in previous)
             {
-                var path = entry.Key;
-                var data = entry.Value;
                 if (data is null)
                 {
                     if (File.Exists(path))
