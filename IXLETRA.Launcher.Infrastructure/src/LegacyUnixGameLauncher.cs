@@ -65,7 +65,7 @@ public sealed class LegacyUnixGameLauncher(string gameDirectory, string launchSc
             startInfo.ArgumentList.Add("--verb=waitforexitandrun");
             startInfo.ArgumentList.Add("--");
             startInfo.ArgumentList.Add(script);
-            startInfo.ArgumentList.Add(Path.Combine(gameDirectory, LegacyPlatformProfile.Linux.GameExecutable));
+            startInfo.ArgumentList.Add(executable);
             // The same app id is set under all three names so the runtime and Steam both associate
             // the process with the game.
             startInfo.Environment["SteamAppId"] = "892970";
